@@ -67,7 +67,7 @@ namespace Quariza.Fixedheim
         /// so a key move is matched against its old section name before that section is renamed.
         /// </summary>
         internal static void Run(ConfigFile config, IDictionary<string, string> sections,
-            IList<KeyMove> keys, IList<string[]> dropped)
+            IList<KeyMove> keys = null, IList<string[]> dropped = null)
         {
             if (config == null) return;
             Dictionary<ConfigDefinition, string> o = Orphans(config);
