@@ -320,20 +320,12 @@ public class InventoryGui : MonoBehaviour
         else if (item == null)
         {
             int amount = System.Math.Min(m_dragAmount, m_dragItem.m_stack);
-            if (amount >= m_dragItem.m_stack)
-            {
-                m_dragInventory.RemoveItem(m_dragItem);
-                target.AddItem(m_dragItem, pos.x, pos.y);
-            }
-            else
-            {
-                ItemDrop.ItemData part = m_dragItem.Clone();
-                part.m_stack = amount;
-                part.m_equipped = false;
-                m_dragItem.m_stack -= amount;
-                m_dragInventory.Changed(false, false);
-                target.AddItem(part, pos.x, pos.y);
-            }
+            ItemDrop.ItemData part = m_dragItem.Clone();
+            part.m_stack = amount;
+            part.m_equipped = amount >= m_dragItem.m_stack && m_dragItem.m_equipped;
+            m_dragItem.m_stack -= amount;
+            if (m_dragItem.m_stack <= 0) m_dragInventory.RemoveItem(m_dragItem); else m_dragInventory.Changed(false, false);
+            target.AddItem(part, pos.x, pos.y);
             SetupDragItem(null, null, 1);
         }
         else if (item.m_shared.m_name == m_dragItem.m_shared.m_name && item.m_quality == m_dragItem.m_quality)
