@@ -163,6 +163,8 @@ public class ZNetView : MonoBehaviour
     public bool m_owner = true;
     private ZDO m_zdo = new ZDO();
 
+    /// <summary>Each network object gets data of its own; a copy never shares its original's.</summary>
+    private void Awake() => m_zdo = new ZDO();
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_owner;
     public ZDO GetZDO() => m_zdo;

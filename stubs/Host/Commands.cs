@@ -220,6 +220,7 @@ namespace Host
             foreach (ArmorStand s in UnityEngine.Object.FindObjectsByType<ArmorStand>(FindObjectsSortMode.None)) Print("[world] " + s.name + " holds " + (s.m_item != null ? Localization.instance.Localize(s.m_item) : "nothing"));
             ItemDrop.ItemData right = player.GetRightItem();
             Print("[world] in hand " + (right != null ? Name(right) : "nothing"));
+            Print("[world] weather " + Game.instance.m_weather + ", snow damage " + Game.instance.m_snowDamage.ToString(CultureInfo.InvariantCulture));
             foreach (string d in ItemDrop.s_dropped) Print("[world] dropped " + Localization.instance.Localize(d));
         }
 

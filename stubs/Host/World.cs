@@ -132,6 +132,7 @@ namespace Host
         {
             var look = new GameObject(name, typeof(MeshRenderer));
             look.transform.SetParent(parent.transform, false);
+            look.SetActive(name == "new");
             look.GetComponent<MeshRenderer>().sharedMaterial = new Material(parent.name + "_" + name, ("_RippleDistance", 0.5f), ("_ValueNoise", 1f));
             if (!extras) return look;
             look.AddComponent<Rigidbody>();
