@@ -118,6 +118,7 @@ public class Player : Humanoid
     /// <summary>The game's controls, a frame at a time.</summary>
     private void Update()
     {
+        if (UnifiedPopup.AnsweredThisFrame()) return;
         if (ZInput.GetKeyDown(KeyCode.Return)) { Chat.instance.m_focus = !Chat.instance.m_focus; return; }
         if (Chat.instance.HasFocus() || UnifiedPopup.IsVisible()) return;
         bool inventory = InventoryGui.IsVisible();

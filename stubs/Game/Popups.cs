@@ -58,6 +58,10 @@ public class TextEntryPopup : PopupBase
 public class UnifiedPopup : MonoBehaviour
 {
     private static readonly List<PopupBase> s_stack = new List<PopupBase>();
+    private static int s_answeredFrame = -1;
+
+    /// <summary>True in the frame a key answered the top popup, so the key does nothing else.</summary>
+    public static bool AnsweredThisFrame() => s_answeredFrame == Time.frameCount;
 
     public static bool IsVisible() => s_stack.Count > 0;
     public static PopupBase Top() => s_stack.Count > 0 ? s_stack[s_stack.Count - 1] : null;
@@ -66,7 +70,7 @@ public class UnifiedPopup : MonoBehaviour
     public static void Push(PopupBase popup)
     {
         s_stack.Add(popup);
-        GameWorld.Print("[popup] " + Localization.instance.Localize(popup.m_header) + ": " + Localization.instance.Localize(popup.m_text));
+        GameWorld.Print(System.Text.RegularExpressions.Regex.Replace("[popup] " + Localization.instance.Localize(popup.m_header) + ": " + Localization.instance.Localize(popup.m_text), "<[^>]*>", ""));
         if (popup is TextEntryPopup entry)
         {
             var field = new GUIFramework.GuiInputField { characterLimit = 20, text = entry.m_defaultText ?? "" };
@@ -83,6 +87,7 @@ public class UnifiedPopup : MonoBehaviour
     {
         PopupBase top = Top();
         if (top == null) return;
+        if (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.Escape)) s_answeredFrame = Time.frameCount;
         if (ZInput.GetKeyDown(KeyCode.Return) && top is TextEntryPopup entry) entry.Submit();
         else if (ZInput.GetKeyDown(KeyCode.Escape))
         {
