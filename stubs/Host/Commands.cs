@@ -189,7 +189,7 @@ namespace Host
                 Print("[build] tag " + b.m_tagId + " '" + b.m_textMeshes[0].text + "' pin=" + (pin != null && pin.enabled ? Hex(pin.color) : "none")
                     + " selected=" + (b.m_toggledOnObject.activeSelf ? Hex(selected.color) : "no")
                     + " overlay=" + (overlay != null && overlay.gameObject.activeSelf ? "shown label=" + (label != null ? ((RectTransform)label).anchoredPosition.x.ToString("F1", CultureInfo.InvariantCulture) + " '" + label.GetComponent<TMP_Text>().text + "'" : "none")
-                        + " trash=" + (trash != null && trash.gameObject.activeSelf ? ((RectTransform)trash).WorldRect().ToString() : "none") : "hidden")
+                        + " trash=" + (trash != null && trash.gameObject.activeSelf ? ((RectTransform)trash).WorldRect().ToString() : "none") + " clip to " + ((RectTransform)overlay.Find("Clip")).WorldRect().xMax.ToString("F1", CultureInfo.InvariantCulture) : "hidden")
                     + " text=" + (b.m_textMeshes[0].enabled ? "shown" : "hidden"));
             }
             var grid = ui.m_pieceButtonsContainer.GetComponent<GridLayoutGroup>();
