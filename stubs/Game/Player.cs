@@ -130,7 +130,7 @@ public class Player : Humanoid
             if (Hud.IsPieceSelectionVisible()) Hud.HidePieceSelection();
             return;
         }
-        if (inventory) return;
+        if (inventory) { if (ZInput.GetMouseButtonDown(2) && !PointerOverUi()) RemovePiece(); return; }
         if (m_placementGhost == null && GetSelectedPiece() != null) SetupPlacementGhost();
         UpdateWearNTearHover();
         if (ZInput.GetMouseButtonDown(1)) { Hud.instance.TogglePieceSelection(); return; }
@@ -151,10 +151,19 @@ public class Player : Humanoid
         if (ZInput.GetMouseButtonDown(2)) RemovePiece();
     }
 
+    /// <summary>Whether the pointer is over a raycast-target graphic; a middle click anywhere else
+    /// still reaches the world while the inventory shows.</summary>
+    private static bool PointerOverUi()
+    {
+        var hits = new List<UnityEngine.EventSystems.RaycastResult>();
+        UnityEngine.EventSystems.EventSystem.current.RaycastAll(new UnityEngine.EventSystems.PointerEventData(null) { position = ZInput.pointerPosition }, hits);
+        return hits.Count > 0;
+    }
+
     private GameObject Aimed(float range)
     {
         Transform cam = GameCamera.instance.transform;
-        return Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, range, ~0, QueryTriggerInteraction.Ignore) ? hit.collider.gameObject : null;
+        return Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, range, ~LayerMask.GetMask("ghost"), QueryTriggerInteraction.Ignore) ? hit.collider.gameObject : null;
     }
 
     private void Interact()

@@ -207,7 +207,7 @@ namespace Host
             Place(wall, "wall", new Vector3(0f, 1.5f, 4f), 0.5f);
             Place(floor, "floor", new Vector3(0f, 0.25f, 4f), 1f);
             Place(beam, "beam", new Vector3(0f, 2.6f, 4f), 0.6f);
-            Place(pole, "pole", new Vector3(0.9f, 1.5f, 4f), 1f);
+            Place(pole, "pole", new Vector3(1f, 1f, 4f), 1f);
             Place(wall, "shed", new Vector3(-6f, 1.5f, 2f), 0.4f);
             var ward = Thing("ward", new Vector3(-6f, 0.5f, 3f), new Vector3(0.3f, 1f, 0.3f), "piece", typeof(PrivateArea));
             ward.GetComponent<PrivateArea>().m_owner = 2L;
@@ -218,8 +218,13 @@ namespace Host
             Container hold = Child<Container>(karve, "cargo hold");
             hold.m_width = 2; hold.m_height = 2; hold.m_rootObjectOverride = karve.GetComponent<ZNetView>();
             Give(hold.GetInventory(), "Wood", 5, 0, 0);
+            Container locker = Child<Container>(karve, "locker");
+            locker.m_width = locker.m_height = 1;
+            locker.transform.localPosition = new Vector3(0f, 0.75f, -1.5f);
+            locker.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+            Named["locker"] = locker.gameObject;
 
-            GameObject cart = Thing("cart", new Vector3(-4f, 0.5f, -4f), new Vector3(1.5f, 1f, 2f), "vehicle", typeof(ZNetView), typeof(Piece), typeof(Vagon), typeof(WearNTear));
+            GameObject cart = Thing("cart", new Vector3(-4f, 0.5f, -6f), new Vector3(1.5f, 1f, 2f), "vehicle", typeof(ZNetView), typeof(Piece), typeof(Vagon), typeof(WearNTear));
             Vehicle(cart, "$tool_cart", hit, ("$item_wood", 20));
             Container box = Child<Container>(cart, "load box");
             box.m_rootObjectOverride = cart.GetComponent<ZNetView>();
