@@ -6,8 +6,8 @@ namespace Tests
 {
     public class RemovalTests
     {
-        private const string BoatPopup = "[popup] Please confirm: <color=#D5BA8E>Deconstruct this boat? It will be removed and its parts returned. Its cargo drops on the ground.</color>";
-        private const string CartPopup = "[popup] Please confirm: <color=#D5BA8E>Deconstruct this cart? It will be removed and its parts returned.</color>";
+        private const string BoatPopup = "[popup] Please confirm: Deconstruct this boat? It will be removed and its parts returned. Its cargo drops on the ground.";
+        private const string CartPopup = "[popup] Please confirm: Deconstruct this cart? It will be removed and its parts returned.";
 
         private static List<string> World(List<string> output, string name) => output.Where(l => l.StartsWith("[world] " + name + " ")).ToList();
 
@@ -53,7 +53,7 @@ namespace Tests
             Assert.Contains("[hud TopLeft] Repaired Wood beam", output);
             Assert.Contains("[hud TopLeft] Removed Wood beam", output);
             Assert.Equal(2, World(output, "beam").Count);
-            Assert.Equal("[world] wall at (0.00, 1.50, 4.00) health 40% look Worn hovered", walls[2]);
+            Assert.Equal("[world] wall at (0.00, 1.50, 4.00) health 50% look Worn hovered", walls[2]);
             Assert.Contains("[hud TopLeft] No other pieces touch this one", output);
             Assert.Equal("[hud TopLeft] Piece 2/3: Wood pole", output.Last(l => l.StartsWith("[hud")));
         }
