@@ -1,5 +1,8 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -83,6 +86,35 @@ namespace Tests
             Assert.Equal(new[] { "[chest] scroll 0", "[chest] scroll 20" }, output.Where(l => l.StartsWith("[chest] scroll")));
             Assert.Contains("[chest] carrying Stone x9", output);
             Assert.Equal(new[] { "-" }, Carrying(output));
+        }
+
+        // MouseStacks' rule for each slot a drag passes: a quest item stays within its own inventory.
+        [Fact]
+        public void QuestItemIsSpreadOnlyWithinItsOwnInventory()
+        {
+            System.Type stacks = Assembly.Load("Quariza.Fixedheim").GetType("Quariza.Fixedheim.MouseStacks");
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+            InventoryGrid Grid(Inventory inv)
+            {
+                var grid = new GameObject("grid", typeof(RectTransform), typeof(InventoryGrid)).GetComponent<InventoryGrid>();
+                grid.UpdateInventory(inv);
+                return grid;
+            }
+            Inventory own = new Inventory("own", 2, 1), other = new Inventory("other", 2, 1);
+            var item = new ItemDrop.ItemData { m_stack = 4, m_shared = { m_name = "key", m_maxStackSize = 10, m_questItem = true } };
+            own.AddItem(item, 0, 0);
+            stacks.GetField("_distributingItem", Private).SetValue(null, item);
+            stacks.GetField("_distributingInventory", Private).SetValue(null, own);
+            var slots = (IList)stacks.GetField("Slots", Private).GetValue(null);
+            void Add(Inventory inv) => stacks.GetMethod("AddSlot", Private).Invoke(null, new object[] { Grid(inv), new Vector2i(1, 0), 4 });
+
+            Add(other);
+            Assert.Empty(slots);
+            Add(own);
+            Assert.Single(slots);
+            item.m_shared.m_questItem = false;
+            Add(other);
+            Assert.Equal(2, slots.Count);
         }
     }
 }

@@ -152,11 +152,18 @@ namespace Host
             go.transform.SetParent(_prefabs, false);
             go.layer = LayerMask.NameToLayer("piece");
             go.AddComponent<BoxCollider>().size = size;
-            Piece piece = go.GetComponent<Piece>();
-            piece.m_name = token;
+            Piece piece = Setup(go, token, hit, looks, cost);
             piece.m_category = category;
             piece.m_material = material;
             piece.m_placeEffect = place;
+            return go;
+        }
+
+        /// <summary>The piece's name and cost, and its wear's effects and looks.</summary>
+        private static Piece Setup(GameObject go, string token, EffectList hit, bool looks, (string item, int amount)[] cost)
+        {
+            Piece piece = go.GetComponent<Piece>();
+            piece.m_name = token;
             foreach (var (item, amount) in cost) piece.m_resources.Add(new Piece.Requirement { m_item = item, m_amount = amount });
             WearNTear wear = go.GetComponent<WearNTear>();
             wear.m_hitEffect = hit;
@@ -164,7 +171,7 @@ namespace Host
             wear.m_new = Look(go, "new", false);
             wear.m_worn = looks ? Look(go, "worn", true) : wear.m_new;
             wear.m_broken = looks ? Look(go, "broken", false) : wear.m_new;
-            return go;
+            return piece;
         }
 
         public static PieceTable HammerTable, HoeTable;
@@ -244,15 +251,8 @@ namespace Host
 
         private static void Vehicle(GameObject go, string token, EffectList hit, params (string item, int amount)[] cost)
         {
-            Piece piece = go.GetComponent<Piece>();
-            piece.m_name = token;
-            piece.m_canBeRemoved = false;
-            foreach (var (item, amount) in cost) piece.m_resources.Add(new Piece.Requirement { m_item = item, m_amount = amount });
+            Setup(go, token, hit, false, cost).m_canBeRemoved = false;
             WearNTear wear = go.GetComponent<WearNTear>();
-            wear.m_hitEffect = hit;
-            wear.m_destroyedEffect = hit;
-            wear.m_new = Look(go, "new", false);
-            wear.m_worn = wear.m_broken = wear.m_new;
             wear.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, wear.m_health);
         }
 
