@@ -11,32 +11,26 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public string Section { get; }
         public string Key { get; }
 
-        public bool Equals(ConfigDefinition other) =>
-            other is not null && string.Equals(Section, other.Section, StringComparison.Ordinal) && string.Equals(Key, other.Key, StringComparison.Ordinal);
-
+        public bool Equals(ConfigDefinition other) => other is not null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
-        public override int GetHashCode() => HashCode.Combine(StringComparer.Ordinal.GetHashCode(Section), StringComparer.Ordinal.GetHashCode(Key));
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
+        public override int GetHashCode() => HashCode.Combine(Section, Key);
         public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
     {
-        public static readonly ConfigDescription Empty = new ConfigDescription("");
-
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
+            Tags = tags;
         }
 
         public string Description { get; }
@@ -46,24 +40,13 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue == null || maxValue == null || minValue.CompareTo(maxValue) > 0)
-            {
-                throw new ArgumentException("minValue must be lower than or equal to maxValue");
-            }
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -71,24 +54,11 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public override object Clamp(object value)
-        {
-            T v = (T)value;
-            if (MinValue.CompareTo(v) > 0)
-            {
-                return MinValue;
-            }
-            if (MaxValue.CompareTo(v) < 0)
-            {
-                return MaxValue;
-            }
-            return v;
-        }
-
-        public override bool IsValid(object value) => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
+        public override object Clamp(object value) =>
+            MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
     }
 
-    public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
+    public struct KeyboardShortcut
     {
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
 
@@ -97,170 +67,53 @@ namespace BepInEx.Configuration
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
             MainKey = mainKey;
-            // No modifiers without a main key; None, the main key itself and repeats are dropped.
-            _modifiers = mainKey == KeyCode.None || modifiers == null
-                ? new KeyCode[0]
-                : modifiers.Where(m => m != KeyCode.None && m != mainKey).Distinct().ToArray();
+            _modifiers = modifiers;
         }
 
         public KeyCode MainKey { get; }
-        public IEnumerable<KeyCode> Modifiers => _modifiers ?? Enumerable.Empty<KeyCode>();
+        public IEnumerable<KeyCode> Modifiers => _modifiers ?? new KeyCode[0];
 
-        public override string ToString() =>
-            MainKey == KeyCode.None ? "None" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
+        public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 
-        public static KeyboardShortcut Deserialize(string text) => TryParse(text, out KeyboardShortcut s) ? s : Empty;
-
-        internal static bool TryParse(string text, out KeyboardShortcut shortcut)
+        /// <summary>"R + LeftShift": the main key, then its modifiers; text that does not parse gives Empty.</summary>
+        public static KeyboardShortcut Deserialize(string text)
         {
-            shortcut = Empty;
-            if (text == null)
-            {
-                return false;
-            }
-            if (text.Trim().Length == 0)
-            {
-                return true;
-            }
             var keys = new List<KeyCode>();
             foreach (string part in text.Split('+'))
             {
-                if (!ConfigValueConverter.TryParseEnum(part, typeof(KeyCode), out object key))
-                {
-                    return false;
-                }
-                keys.Add((KeyCode)key);
+                if (!Enum.TryParse(part.Trim(), true, out KeyCode key)) return Empty;
+                keys.Add(key);
             }
-            shortcut = new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
-            return true;
+            return new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
 
-        public bool Equals(KeyboardShortcut other)
-        {
-            KeyCode[] mine = Modifiers.ToArray();
-            KeyCode[] theirs = other.Modifiers.ToArray();
-            return MainKey == other.MainKey && mine.Length == theirs.Length && mine.All(theirs.Contains);
-        }
-
-        public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
-
-        public override int GetHashCode()
-        {
-            int hash = (int)MainKey * 397;
-            foreach (KeyCode m in Modifiers)
-            {
-                hash ^= 1 << ((int)m % 31);
-            }
-            return hash;
-        }
-
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
+        public override bool Equals(object obj) => obj is KeyboardShortcut o && MainKey == o.MainKey && Modifiers.SequenceEqual(o.Modifiers);
+        public override int GetHashCode() => (int)MainKey;
     }
 
     // Turns setting values into the text stored in a .cfg file and back.
     public static class ConfigValueConverter
     {
-        public static bool CanConvert(Type type) =>
-            type == typeof(string) || type == typeof(bool) || type == typeof(int) || type == typeof(float) || type.IsEnum
-            || type == typeof(Color) || type == typeof(KeyboardShortcut) || (type.IsPrimitive && typeof(IConvertible).IsAssignableFrom(type));
-
-        public static string ToText(object value, Type type)
+        public static string ToText(object value) => value switch
         {
-            if (value == null)
-            {
-                return "";
-            }
-            switch (value)
-            {
-                case string s: return s;
-                case bool b: return b ? "true" : "false";
-                case float f: return f.ToString("R", CultureInfo.InvariantCulture);
-                case double d: return d.ToString("R", CultureInfo.InvariantCulture);
-                case Color c: return ColorUtility.ToHtmlStringRGBA(c);
-                case KeyboardShortcut k: return k.ToString();
-                case Enum e: return e.ToString();
-                case IConvertible conv: return conv.ToString(CultureInfo.InvariantCulture);
-                default: throw new ArgumentException("Unsupported setting type " + type);
-            }
-        }
+            bool b => b ? "true" : "false",
+            float f => f.ToString(CultureInfo.InvariantCulture),
+            Color c => ColorUtility.ToHtmlStringRGBA(c),
+            _ => value?.ToString() ?? ""
+        };
 
         public static bool TryParse(string text, Type type, out object value)
         {
-            value = null;
-            if (text == null)
-            {
-                return false;
-            }
-            if (type == typeof(string))
-            {
-                value = text;
-                return true;
-            }
             text = text.Trim();
-            if (type == typeof(bool))
-            {
-                bool ok = bool.TryParse(text, out bool b);
-                value = b;
-                return ok;
-            }
-            if (type == typeof(int))
-            {
-                bool ok = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i);
-                value = i;
-                return ok;
-            }
-            if (type == typeof(float))
-            {
-                bool ok = float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float f);
-                value = f;
-                return ok;
-            }
-            if (type.IsEnum)
-            {
-                return TryParseEnum(text, type, out value);
-            }
-            if (type == typeof(Color))
-            {
-                bool ok = ColorUtility.TryParseHtmlString("#" + text.TrimStart('#'), out Color c);
-                value = c;
-                return ok;
-            }
-            if (type == typeof(KeyboardShortcut))
-            {
-                bool ok = KeyboardShortcut.TryParse(text, out KeyboardShortcut k);
-                value = k;
-                return ok;
-            }
-            if (type.IsPrimitive && typeof(IConvertible).IsAssignableFrom(type))
-            {
-                try
-                {
-                    value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-                    return true;
-                }
-                catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException)
-                {
-                    return false;
-                }
-            }
-            return false;
-        }
-
-        // Names only, case-insensitive; numbers and undefined values are refused (except on [Flags] enums).
-        internal static bool TryParseEnum(string text, Type type, out object value)
-        {
-            value = null;
-            text = text?.Trim();
-            if (string.IsNullOrEmpty(text) || char.IsDigit(text[0]) || text[0] == '-' || text[0] == '+')
-            {
-                return false;
-            }
-            if (!Enum.TryParse(type, text, true, out value))
-            {
-                return false;
-            }
-            return type.IsDefined(typeof(FlagsAttribute), false) || Enum.IsDefined(type, value);
+            bool ok = true;
+            if (type == typeof(string)) value = text;
+            else if (type == typeof(bool)) { ok = bool.TryParse(text, out bool b); value = b; }
+            else if (type == typeof(int)) { ok = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i); value = i; }
+            else if (type == typeof(float)) { ok = float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float f); value = f; }
+            else if (type.IsEnum) ok = Enum.TryParse(type, text, true, out value) && Enum.IsDefined(type, value);
+            else if (type == typeof(Color)) { ok = ColorUtility.TryParseHtmlString("#" + text, out Color c); value = c; }
+            else value = KeyboardShortcut.Deserialize(text);
+            return ok;
         }
     }
 }

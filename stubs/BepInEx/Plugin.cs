@@ -27,23 +27,15 @@ namespace BepInEx
         // Set by the host before any plugin is created.
         public static string GameRootPath;
 
-        public static string BepInExRootPath => GameRootPath == null ? null : Path.Combine(GameRootPath, "BepInEx");
-        public static string ConfigPath => GameRootPath == null ? null : Path.Combine(GameRootPath, "BepInEx", "config");
+        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
+        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
-            BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>(false);
-            if (info == null)
-            {
-                throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
-            }
-            if (Paths.ConfigPath == null)
-            {
-                throw new InvalidOperationException("Paths.GameRootPath must be set before a plugin is created.");
-            }
+            BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
         }
