@@ -64,7 +64,6 @@ public class Inventory
 
     public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;

@@ -83,7 +83,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new();
         internal bool _activeSelf = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
 
@@ -161,7 +160,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -380,7 +378,7 @@ namespace UnityEngine
 
         internal static GameObject Clone(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name, true) { layer = source.layer, tag = source.tag };
+            var copy = new GameObject(source.name, true) { layer = source.layer };
             copy._activeSelf = source._activeSelf;
             map[source] = copy;
             foreach (Component c in source._components.Where(c => !c._destroyed))

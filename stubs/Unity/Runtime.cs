@@ -82,7 +82,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
@@ -174,7 +173,7 @@ namespace UnityEngine
     public class Rigidbody : Component { }
     public class ParticleSystem : Component { }
     public class ParticleSystemForceField : Behaviour { }
-    public class AudioSource : Behaviour { public float volume = 1f; }
+    public class AudioSource : Behaviour { }
 
     public class Material : Object
     {
@@ -245,7 +244,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> _calls = new();
         public void AddListener(Action call) => _calls.Add(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (Action a in _calls.ToArray()) a(); }
     }
 }

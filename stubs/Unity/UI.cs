@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera;
-        public float scaleFactor = 1f;
 
         public Canvas rootCanvas
         {
@@ -32,8 +31,6 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public bool blocksRaycasts = true;
-        public bool interactable = true;
-        public float alpha = 1f;
     }
 
     public class CanvasRenderer : Component { }
@@ -137,7 +134,6 @@ namespace UnityEngine.UI
         public Color color = Color.white;
         public bool raycastTarget = true;
         public RectTransform rectTransform => (RectTransform)transform;
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
     }
 
     public class Image : Graphic
@@ -258,7 +254,6 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public int index;
     }
 
     /// <summary>
@@ -283,7 +278,7 @@ namespace UnityEngine.EventSystems
             var drawn = new List<Graphic>();
             foreach (Canvas canvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).Where(c => c.rootCanvas == c))
                 Walk(canvas.transform, data.position, drawn);
-            for (int i = drawn.Count - 1; i >= 0; i--) results.Add(new RaycastResult { gameObject = drawn[i].gameObject, index = results.Count });
+            for (int i = drawn.Count - 1; i >= 0; i--) results.Add(new RaycastResult { gameObject = drawn[i].gameObject });
         }
 
         private static void Walk(Transform t, Vector2 point, List<Graphic> drawn)
