@@ -82,10 +82,12 @@ namespace Tests
         {
             using var host = new HostRun();
             var output = host.Run("aim chest", "tap E", "at chest 0 0", "click 0", "wheel -1", "frame", "show chest", "click 0", "wheel -1", "frame", "show chest",
-                "set General/Mouse QoL = false", "at inv 0 1", "key LeftControl", "click 1", "up LeftControl", "click 2", "wheel 1", "frame", "show inv");
+                "set General/Mouse QoL = false", "at inv 0 1", "key LeftControl", "click 1", "up LeftControl", "click 2", "wheel 1", "frame", "show inv",
+                "click 0", "at inv 2 3", "click 0", "show inv");
             Assert.Equal(new[] { "[chest] scroll 0", "[chest] scroll 20" }, output.Where(l => l.StartsWith("[chest] scroll")));
             Assert.Contains("[chest] carrying Stone x9", output);
-            Assert.Equal(new[] { "-" }, Carrying(output));
+            Assert.Equal(new[] { "-", "-" }, Carrying(output));
+            Assert.Contains("[inv] (2,3) Wood x25", output);
         }
 
         // MouseStacks' rule for each slot a drag passes: a quest item stays within its own inventory.

@@ -199,10 +199,6 @@ public class InventoryGrid : MonoBehaviour
         if (m_gui == null || !InventoryGui.IsVisible()) return;
         bool left = ZInput.GetMouseButtonDown(0), right = ZInput.GetMouseButtonDown(1);
         if (!left && !right) return;
-        var hits = new List<UnityEngine.EventSystems.RaycastResult>();
-        var data = new UnityEngine.EventSystems.PointerEventData(null) { position = ZInput.pointerPosition };
-        UnityEngine.EventSystems.EventSystem.current.RaycastAll(data, hits);
-        if (hits.Count == 0 || hits[0].gameObject.GetComponentInParent<InventoryGrid>() != this) return;
         InventoryElement element = GetHoveredElement();
         if (element == null) return;
         ItemDrop.ItemData item = m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y);
