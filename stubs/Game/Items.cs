@@ -57,12 +57,11 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width, m_height;
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public System.Action m_onChanged;
 
-    public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, int w, int h) { m_width = w; m_height = h; }
 
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
@@ -259,7 +258,7 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        if (ZInput.GetKeyDown(KeyCode.Tab) && !Hotkeys_Typing())
+        if (ZInput.GetKeyDown(KeyCode.Tab) && !Chat.instance.HasFocus())
         {
             if (m_visible) Hide(); else Show(null);
             return;
@@ -268,7 +267,6 @@ public class InventoryGui : MonoBehaviour
         if (m_visible) UpdateItemDrag();
     }
 
-    private static bool Hotkeys_Typing() => Chat.instance != null && Chat.instance.HasFocus();
 
     /// <summary>Keeps the drag icon on the pointer; the right button drops the carried stack.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

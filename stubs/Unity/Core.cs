@@ -403,7 +403,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.DeclaringType == typeof(Transform) && (f.Name == "_parent" || f.Name == "_children")) continue;
-                    if (f.DeclaringType == typeof(MonoBehaviour) || f.DeclaringType == typeof(Transform) && f.IsInitOnly) continue;
+                    if (f.DeclaringType == typeof(MonoBehaviour)) continue;
                     if (f.IsInitOnly) { CopyInto(f.GetValue(from), f.GetValue(to), map); continue; }
                     f.SetValue(to, Remap(f.GetValue(from), map));
                 }
