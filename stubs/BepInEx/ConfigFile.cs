@@ -7,12 +7,7 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-        public ConfigEntryBase ChangedSetting { get; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -68,7 +63,7 @@ namespace BepInEx.Configuration
             _value = value;
             if (!notify) return;
             SettingChanged?.Invoke(this, EventArgs.Empty);
-            ConfigFile.OnSettingChanged(this);
+            ConfigFile.OnSettingChanged();
         }
     }
 
@@ -108,9 +103,9 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             Save();
         }
 

@@ -39,7 +39,6 @@ public interface IPieceList
 /// <summary>A list whose tags pick pieces by a property; tag -1 shows all.</summary>
 public class PieceTagList : IPieceList
 {
-    public string m_name;
     public List<string> m_tags = new List<string>();
     public bool m_showAll;
     public System.Func<Piece, string, bool> m_match = (p, tag) => p.m_category == tag;

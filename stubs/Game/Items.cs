@@ -16,7 +16,6 @@ public struct Vector2i
 
 public class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
     public static readonly List<string> s_dropped = new List<string>();
 
     /// <summary>Drops the amount of the item on the ground.</summary>

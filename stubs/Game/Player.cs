@@ -258,7 +258,6 @@ public static class ZInput
     public static bool IsMouseActive() => true;
     public static bool IsTouchActive() => false;
     public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
-    public static bool GetKey(KeyCode key) => Input.GetKey(key);
     public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
     public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);

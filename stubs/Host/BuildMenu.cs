@@ -49,10 +49,10 @@ namespace Host
             ui.m_showAllTagsButton.m_ui = ui;
             ui.m_showAllTagsButton.m_textMeshes[0].text = "All";
 
-            ui.m_pieceLists.Add(new PieceTagList { m_name = "Categories", m_showAll = true, m_tags = { "Misc", "Crafting", "Building", "Furniture" } });
-            ui.m_pieceLists.Add(new PieceTagList { m_name = "Materials", m_tags = { "Wood", "Stone" }, m_match = (p, tag) => p.m_material == tag });
-            ui.m_pieceLists.Add(new PieceTagList { m_name = "Recent", m_tags = { "Recent" }, m_match = (p, tag) => p.GetCreator() != 0 });
-            var favourites = new FavoritePieceList { m_name = "Favourites" };
+            ui.m_pieceLists.Add(new PieceTagList { m_showAll = true, m_tags = { "Misc", "Crafting", "Building", "Furniture" } });
+            ui.m_pieceLists.Add(new PieceTagList { m_tags = { "Wood", "Stone" }, m_match = (p, tag) => p.m_material == tag });
+            ui.m_pieceLists.Add(new PieceTagList { m_tags = { "Recent" }, m_match = (p, tag) => p.GetCreator() != 0 });
+            var favourites = new FavoritePieceList();
             favourites.AddTag("Walls");
             favourites.m_pieces[0].AddRange(new[] { "wood_wall", "stone_wall" });
             favourites.AddTag("Floors, beams and poles of the hall");

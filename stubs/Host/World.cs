@@ -11,7 +11,6 @@ namespace Host
     public static class World
     {
         public static Player Player;
-        public static Canvas Canvas;
         public static readonly Dictionary<string, GameObject> Named = new Dictionary<string, GameObject>();
         private static Transform _prefabs;
 
@@ -292,7 +291,6 @@ namespace Host
         private static void Ui()
         {
             var canvas = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
-            Canvas = canvas.GetComponent<Canvas>();
             new GameObject("EventSystem", typeof(EventSystem));
 
             RectTransform gui = Rect("InventoryGui", canvas.transform, Vector2.zero, new Vector2(Screen.width, Screen.height), typeof(InventoryGui));

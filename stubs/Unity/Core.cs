@@ -30,7 +30,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
@@ -84,7 +83,6 @@ namespace UnityEngine
         internal bool _activeSelf = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -100,7 +98,6 @@ namespace UnityEngine
         internal void Attach(Component c) { c.gameObject = this; _components.Add(c); }
 
         public Transform transform => (Transform)_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
 
@@ -161,14 +158,11 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -204,11 +198,9 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -260,11 +252,8 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public virtual Vector3 InverseTransformPoint(Vector3 point) => Inverse(rotation) * (point - position);
-        public virtual Vector3 TransformPoint(Vector3 point) => position + rotation * point;
 
         private static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
     }
@@ -279,8 +268,6 @@ namespace UnityEngine
         internal static readonly List<Object> Pending = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
-        /// <summary>Runs after each frame's updates; the host hangs its own per-frame work here.</summary>
-        public static event Action FrameEnded;
 
         public static void RunFrame()
         {
@@ -292,7 +279,6 @@ namespace UnityEngine
                 foreach (Component c in go._components.ToArray())
                     if (c is MonoBehaviour mb && mb.isActiveAndEnabled) Send(mb, "Update");
             }
-            FrameEnded?.Invoke();
             foreach (Object o in Pending.ToArray()) DestroyNow(o);
             Pending.Clear();
             Input.EndFrame();

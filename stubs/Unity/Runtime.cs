@@ -33,7 +33,6 @@ namespace UnityEngine
         public const float FrameSeconds = 1f / 60f;
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
-        public static float deltaTime => FrameSeconds;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime => FrameSeconds;
 
@@ -113,7 +112,6 @@ namespace UnityEngine
     {
         public Collider collider;
         public Vector3 point;
-        public float distance;
     }
 
     public class Collider : Component
@@ -149,7 +147,7 @@ namespace UnityEngine
             {
                 if (!c.bounds.IntersectRay(origin, dir, out float d) || d > maxDistance || d >= best) continue;
                 best = d;
-                hit = new RaycastHit { collider = c, distance = d, point = origin + dir * d };
+                hit = new RaycastHit { collider = c, point = origin + dir * d };
             }
             return hit.collider != null;
         }
@@ -188,7 +186,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
-        public bool enabled = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
@@ -224,10 +221,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 }
 

@@ -101,7 +101,6 @@ namespace UnityEngine
         }
 
         public override Vector3 InverseTransformPoint(Vector3 point) => point - position;
-        public override Vector3 TransformPoint(Vector3 point) => position + point;
 
         /// <summary>Bottom-left, top-left, top-right, bottom-right.</summary>
         public void GetWorldCorners(Vector3[] corners)
