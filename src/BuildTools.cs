@@ -492,7 +492,6 @@ internal static class BuildTools
             result = false;
             return false;
         }
-        if (piece == ApprovedPiece) return true;
 
         string kind = ship != null ? "boat" : "cart";
         if (ship != null ? !ship.CanBeRemoved() : cart.InUse())
@@ -522,6 +521,9 @@ internal static class BuildTools
             result = false;
             return false;
         }
+        // The approved call passes the same checks, so a boat or cart boarded, hitched or loaded
+        // while the dialog was open is still refused.
+        if (piece == ApprovedPiece) return true;
 
         if (ship != null ? Settings.ConfirmBoatRemoval.Value : Settings.ConfirmCartRemoval.Value)
         {

@@ -36,11 +36,12 @@ namespace Quariza.Fixedheim
 
         public static void Show(string message, Action onYes)
         {
+            bool ran = false;
             try
             {
                 // Only one confirmation at a time; a second request while one is open is dropped
-                // without running its action.
-                if (_open) return;
+                // without running its action. IsOpen clears a flag left by a popup closed another way.
+                if (IsOpen) return;
 
                 UnifiedPopup.Push(new YesNoPopup("Please confirm", Tint(message), delegate ()
                 {
@@ -62,6 +63,7 @@ namespace Quariza.Fixedheim
                         "The game's popup is not available; running the confirmed action without asking.");
                     // With no popup, the action runs at once, so callers must accept it running
                     // unconfirmed.
+                    ran = true;
                     if (onYes != null) onYes();
                 }
             }
@@ -69,7 +71,8 @@ namespace Quariza.Fixedheim
             {
                 _open = false;
                 Plugin.Log.LogError("Could not show the confirmation popup, running the action without asking: " + e);
-                if (onYes != null) onYes();
+                // An action that already ran and threw is not run again.
+                if (!ran && onYes != null) onYes();
             }
         }
     }
