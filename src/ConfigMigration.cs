@@ -70,11 +70,11 @@ namespace Quariza.Fixedheim
             IList<KeyMove> keys = null, IList<string[]> dropped = null)
         {
             if (config == null) return;
-            Dictionary<ConfigDefinition, string> o = Orphans(config);
-            if (o == null || o.Count == 0) return;
+            Dictionary<ConfigDefinition, string> orphans = Orphans(config);
+            if (orphans == null || orphans.Count == 0) return;
 
             if (dropped != null)
-                foreach (string[] d in dropped) o.Remove(new ConfigDefinition(d[0], d[1]));
+                foreach (string[] d in dropped) orphans.Remove(new ConfigDefinition(d[0], d[1]));
 
             if (keys != null)
             {
@@ -82,26 +82,26 @@ namespace Quariza.Fixedheim
                 {
                     ConfigDefinition from = new ConfigDefinition(k.OldSection, k.OldKey);
                     string raw;
-                    if (!o.TryGetValue(from, out raw)) continue;
-                    o.Remove(from);
+                    if (!orphans.TryGetValue(from, out raw)) continue;
+                    orphans.Remove(from);
                     // An existing orphan under the new name is overwritten here, unlike the
                     // section pass below.
-                    o[new ConfigDefinition(k.NewSection, k.NewKey)] = raw;
+                    orphans[new ConfigDefinition(k.NewSection, k.NewKey)] = raw;
                 }
             }
 
             if (sections != null)
             {
                 // Keys are copied first because the dictionary is changed inside the loop.
-                foreach (ConfigDefinition d in new List<ConfigDefinition>(o.Keys))
+                foreach (ConfigDefinition d in new List<ConfigDefinition>(orphans.Keys))
                 {
                     string renamed;
                     if (!sections.TryGetValue(d.Section, out renamed)) continue;
                     ConfigDefinition to = new ConfigDefinition(renamed, d.Key);
-                    string raw = o[d];
-                    o.Remove(d);
+                    string raw = orphans[d];
+                    orphans.Remove(d);
                     // never overwrite an orphaned value already stored under the new section
-                    if (!o.ContainsKey(to)) o[to] = raw;
+                    if (!orphans.ContainsKey(to)) orphans[to] = raw;
                 }
             }
         }

@@ -141,7 +141,7 @@ namespace Quariza.Fixedheim
             {
                 try
                 {
-                    if (g.H != null) g.H.UnpatchSelf();
+                    if (g.Harmony != null) g.Harmony.UnpatchSelf();
                 }
                 catch (Exception e)
                 {
@@ -150,7 +150,7 @@ namespace Quariza.Fixedheim
 
                 // Cleared even when unpatching fails, so a later Refresh would install again under
                 // a fresh Harmony instance.
-                g.H = null;
+                g.Harmony = null;
                 g.Active = false;
             }
 
@@ -166,7 +166,7 @@ namespace Quariza.Fixedheim
             public Func<bool> Wanted;
             public Action OnEnabled;
             public Type[] Types;
-            public Harmony H;
+            public Harmony Harmony;
             public bool Active;
 
             public void Apply()
@@ -185,16 +185,16 @@ namespace Quariza.Fixedheim
                         // Active is set before patching, so a failed install still counts as
                         // active and is not tried again until the group is turned off.
                         Active = true;
-                        H = new Harmony("Quariza.Fixedheim." + Name);
-                        foreach (Type t in Types) H.PatchAll(t);
+                        Harmony = new Harmony("Quariza.Fixedheim." + Name);
+                        foreach (Type t in Types) Harmony.PatchAll(t);
                         if (OnEnabled != null) OnEnabled();
                         Plugin.Debug("Feature '" + Name + "': hooks installed.");
                     }
                     else
                     {
                         Active = false;
-                        if (H != null) H.UnpatchSelf();
-                        H = null;
+                        if (Harmony != null) Harmony.UnpatchSelf();
+                        Harmony = null;
                         Plugin.Debug("Feature '" + Name + "': hooks removed.");
                     }
                 }

@@ -23,17 +23,17 @@ namespace Quariza.Fixedheim
             KeyCode main = shortcut.MainKey;
             if (main == KeyCode.None || !KeyUtil.Pressed(main) || Typing()) return false;
             // the modifier groups the shortcut uses
-            bool[] bySide = new bool[5];
+            bool[] inShortcut = new bool[5];
             foreach (KeyCode mod in shortcut.Modifiers)
             {
                 if (!KeyUtil.Held(mod)) return false;
                 int group = KeyUtil.ModifierGroup(mod);
-                if (group > 0) bySide[group] = true;
+                if (group > 0) inShortcut[group] = true;
             }
             // a held modifier from any other group breaks the shortcut
             for (int g = 1; g <= 4; g++)
             {
-                if (bySide[g]) continue;
+                if (inShortcut[g]) continue;
                 // Only the left key is passed; this relies on KeyUtil.Held counting either side of
                 // the group.
                 KeyCode either = g == 1 ? KeyCode.LeftShift : g == 2 ? KeyCode.LeftControl : g == 3 ? KeyCode.LeftAlt : KeyCode.LeftCommand;

@@ -103,9 +103,9 @@ namespace Quariza.Fixedheim
             if (_trashCan == null)
             {
                 _trashCan = Rasterize(
-                    new ShapeTest(TrashCanShape), "Quariza.Fixedheim.Generated.TrashCan",
+                    TrashCanShape, "Quariza.Fixedheim.Generated.TrashCan",
                     SlateColor,
-                    emboss: true, groove: new ShapeTest(TrashCanGroove));
+                    emboss: true, groove: TrashCanGroove);
             }
 
             return _trashCan;

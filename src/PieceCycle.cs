@@ -14,10 +14,10 @@ namespace Quariza.Fixedheim;
 internal static class PieceCycle {
     /// <summary>Margin added around each collider when looking for touching pieces</summary>
     private const float TouchMargin = 0.05f;
+    private static readonly int PieceMask = LayerMask.GetMask("piece", "piece_nonsolid");
     /// <summary>
     /// A fixed buffer: an overlap box touching more than 256 colliders only reports the first 256.
     /// </summary>
-    private static readonly int PieceMask = LayerMask.GetMask("piece", "piece_nonsolid");
     private static readonly Collider[] Hits = new Collider[256];
 
     /// <summary>The anchor first, then the touching pieces in cycle order</summary>
@@ -152,8 +152,8 @@ internal static class PieceCycle {
         if (_index < 0) { _index += List.Count; }
         Piece piece = List[_index];
         // Shown 1-based: index 0 of 4 pieces reads "Piece 1/4".
-        string roll = "Piece " + (_index + 1) + "/" + List.Count + ": " + (piece != null ? global::Localization.instance.Localize(piece.m_name) : "?");
-        player.Message(MessageHud.MessageType.TopLeft, roll);
+        string message = "Piece " + (_index + 1) + "/" + List.Count + ": " + (piece != null ? global::Localization.instance.Localize(piece.m_name) : "?");
+        player.Message(MessageHud.MessageType.TopLeft, message);
     }
 
     /// <summary>

@@ -209,13 +209,13 @@ internal static class PieceWear
         foreach (var joint in joints) UnityEngine.Object.DestroyImmediate(joint);
         foreach (var rigidbody in rigidbodies) UnityEngine.Object.DestroyImmediate(rigidbody);
         var colliders = go.GetComponentsInChildren<Collider>(true);
-        var kept = 0;
+        var disabled = 0;
         foreach (var c in colliders)
         {
             if (c == null) continue;
             // colliders on layers the placement ray hits stay on; the rest are switched off and
             // counted.
-            if ((1 << c.gameObject.layer & mask) == 0) { c.enabled = false; kept++; }
+            if ((1 << c.gameObject.layer & mask) == 0) { c.enabled = false; disabled++; }
         }
 
         // layers are changed only after the mask test above, which needs each collider's original
@@ -236,7 +236,7 @@ internal static class PieceWear
         foreach (var particles in go.GetComponentsInChildren<ParticleSystem>(true)) particles.gameObject.SetActive(false);
         foreach (var renderer in go.GetComponentsInChildren<MeshRenderer>(true)) GhostMaterials(renderer, ripple);
         foreach (var renderer in go.GetComponentsInChildren<SkinnedMeshRenderer>(true)) GhostMaterials(renderer, ripple);
-        Plugin.Debug("Damage look: cleaned inactive model '" + go.name + "' for the ghost (colliders " + colliders.Length + ", " + kept + " disabled; rigidbodies removed " + rigidbodies.Length + "; joints removed " + joints.Length + ").");
+        Plugin.Debug("Damage look: cleaned inactive model '" + go.name + "' for the ghost (colliders " + colliders.Length + ", " + disabled + " disabled; rigidbodies removed " + rigidbodies.Length + "; joints removed " + joints.Length + ").");
     }
 
     private static void DestroyAll<T>(GameObject root) where T : Component

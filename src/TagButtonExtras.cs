@@ -510,7 +510,6 @@ internal sealed class TagButtonExtras : MonoBehaviour, IPointerEnterHandler, IPo
 
         // placed from the text's own place in the button, and cut off at the left edge of the text
         // and at the trash.
-        var clipRect = (RectTransform)_clip;
         var areaRect = (RectTransform)_overlay.transform;
 
         source.rectTransform.GetWorldCorners(Corners);
@@ -528,7 +527,7 @@ internal sealed class TagButtonExtras : MonoBehaviour, IPointerEnterHandler, IPo
         // to the clip as it now stands.
         Vector3 bl = _clip.InverseTransformPoint(Corners[0]);
         Vector3 tr = _clip.InverseTransformPoint(Corners[2]);
-        Rect area = clipRect.rect;
+        Rect area = _clip.rect;
 
         float sourceLeftInClip = bl.x - area.xMin;
         float sourceRightInClip = tr.x - area.xMin;
