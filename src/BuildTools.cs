@@ -53,7 +53,7 @@ internal static class BuildTools
         if (_closeOnRelease) CloseMenuIfModifierReleased();
 
         bool menuVisible = Hud.IsPieceSelectionVisible();
-        // the success preview's anchor is a trail across consecutive scrolls, not lasting memory
+        // the piece under the pointer is remembered across scrolls only while the menu stays open
         if (!menuVisible) _stepAnchor = null;
 
         if (Settings.EnableBuildMenuScrolling.Value && menuVisible) ScrollMenu(player);
@@ -80,7 +80,8 @@ internal static class BuildTools
             SelectRepairTool(player);
     }
 
-    // Released before the toggled menu's next blocked press could latch the chord (hold, click closed).
+    // Closes the build menu once the scroll modifier is released after stepping pieces, unless the
+    // pointer is over the menu.
     private static void CloseMenuIfModifierReleased()
     {
         if (!Hud.IsPieceSelectionVisible() || !Settings.CloseMenuOnModifierRelease.Value ||
@@ -92,7 +93,7 @@ internal static class BuildTools
         if (ModifierHeld) return;
         _closeOnRelease = false;
         // Releasing the modifier over the menu counts as a click, so the menu stays open.
-        if (PointerOverMenu()) return; // released over the menu: a click, leave it open
+        if (PointerOverMenu()) return;
         Hud.HidePieceSelection();
     }
 
@@ -168,7 +169,7 @@ internal static class BuildTools
 
     internal static bool HoldingCycleTool(Player player) { RefreshHeld(player); return _heldCycleTool; }
 
-    // One chord drives ghost cycling and stance cycling; only one of them can claim the wheel.
+    // True while highlight cycling, the damage look combo or ghost cycling uses the wheel.
     internal static bool WheelBelongsToGhostCycling()
     {
         if (PieceCycle.WheelActive(Player.m_localPlayer)) return true;
@@ -188,8 +189,8 @@ internal static class BuildTools
                player.InPlaceMode() && !Hud.IsPieceSelectionVisible() && !InventoryGui.IsVisible();
     }
 
-    // What the wheel may step through, in order of trust: the chosen list if it still read as this
-    // tool, else everything it is supposed to have.
+    // The pieces the wheel steps through: the pinned list's pieces for the hammer, else every
+    // available piece of the held tool.
     private static List<Piece> GhostCycleSet(PieceTable table)
     {
         CycleSet.Clear();
@@ -306,8 +307,8 @@ internal static class BuildTools
         {
             case MenuRegion.Tabs: StepTab(ui, step); _closeOnRelease = false; break;
             case MenuRegion.Tags: StepTag(ui, step); _closeOnRelease = false; break;
-            // Only piece stepping arms close-on-release, because only a piece choice ends a
-            // latched scroll.
+            // Only piece stepping arms close-on-release, because only a piece choice leaves a
+            // piece ready to place.
             default: StepPiece(ui, player, step); _closeOnRelease = Settings.CloseMenuOnModifierRelease.Value; break;
         }
     }
@@ -583,12 +584,12 @@ internal static class BuildTools
 
 
     private const string HammerPrefab = "Hammer";
-    // Closing on release is for latches only (a hold, not a click).
+    // Set by piece scrolling, so releasing the modifier closes the menu.
     private static bool _closeOnRelease;
     private static bool _noPlayerDone, _idleDone;
     private static string _stepAnchor;
 
-    // One chord drives ghost cycling and stance cycling; cultivators join on the base's terms.
+    // The tools whose build pieces ghost cycling steps through.
     private static readonly string[] CycleToolPrefabs = { HammerPrefab, "Hoe", "Cultivator", "Feaster" };
 
     private static ItemDrop.ItemData _heldItem;
@@ -600,13 +601,13 @@ internal static class BuildTools
     private static readonly List<Piece> StepPieces = new();
 }
 
-// One chord may scroll tags and ghosts without also scrolling the world; only when a claimant exists.
+// Hides the wheel from the game while one of the build tools' wheel cycles uses it.
 [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetMouseScrollWheel))]
 internal static class BuildTools_GhostCycle_Wheel_Patch
 {
     private static void Postfix(ref float __result)
     {
-        // The game sees no scroll only while ghost or stance cycling claims the wheel.
+        // The game sees no scroll only while a build tool wheel cycle claims it.
         if (__result != 0f && BuildTools.WheelBelongsToGhostCycling()) __result = 0f;
     }
 }

@@ -5,7 +5,8 @@ using UnityEngine;
 
 namespace Quariza.Fixedheim;
 
-// Vanilla blocks removal of anything whose [Cant remove] flag is set, rule or no rule, including boats.
+// The game refuses to remove a piece whose m_canBeRemoved is false, boats and carts included; this
+// lifts the flag for the approved boat or cart.
 [HarmonyPatch(typeof(Player), "RemovePiece")]
 internal static class BuildTools_RemovePiece_Patch
 {
