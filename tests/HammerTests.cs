@@ -17,14 +17,14 @@ namespace Tests
 
         // "health N% look L ..." of each [world] line for the named piece, in order.
         private static List<string> State(List<string> output, string name) =>
-            output.Where(l => l.StartsWith("[world] " + name + " at ")).Select(l => l.Substring(l.IndexOf(" health ") + 8)).ToList();
+            HostRun.Lines(output, "[world] " + name + " at ").Select(l => l.Substring(l.IndexOf(" health ") + 8)).ToList();
 
         [Fact]
         public void RepairShortcutSelectsTheRepairToolWithTheMenuOpenOrClosed()
         {
             using var host = new HostRun();
             var output = host.Run(Run("tap Alpha1", "tap V", "show build", Pick(0), "click 1", "show build", "tap V", "show build"));
-            var build = output.Where(l => l.StartsWith("[build] open=")).ToList();
+            var build = BuildMenuTests.Menus(output);
             Assert.StartsWith("[build] open=False tab=0 tag=-1 selected=Repair", build[0]);
             Assert.StartsWith("[build] open=True tab=0 tag=-1 selected=wood_wall", build[1]);
             Assert.StartsWith("[build] open=False tab=0 tag=-1 selected=Repair", build[2]);

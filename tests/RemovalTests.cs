@@ -9,7 +9,7 @@ namespace Tests
         private const string BoatPopup = "[popup] Please confirm: Deconstruct this boat? It will be removed and its parts returned. Its cargo drops on the ground.";
         private const string CartPopup = "[popup] Please confirm: Deconstruct this cart? It will be removed and its parts returned.";
 
-        private static List<string> World(List<string> output, string name) => output.Where(l => l.StartsWith("[world] " + name + " ")).ToList();
+        private static List<string> World(List<string> output, string name) => HostRun.Lines(output, "[world] " + name + " ");
 
         [Fact]
         public void HammerDeconstructsTheBoatWithItsCargoOnceAllowed()
@@ -80,7 +80,7 @@ namespace Tests
             Assert.Single(World(output, "karve"));
             Assert.Single(World(output, "cart"));
             Assert.DoesNotContain(output, l => l.StartsWith("[hud"));
-            Assert.Equal(new[] { BoatPopup, CartPopup }, output.Where(l => l.StartsWith("[popup]")));
+            Assert.Equal(new[] { BoatPopup, CartPopup }, HostRun.Lines(output, "[popup]"));
         }
 
         [Fact]
@@ -101,7 +101,7 @@ namespace Tests
             var output = host.Run("tap Alpha1", "tap V", "set Highlight Cycling/Cycle Next Key = F", "aim wall", "frame", "tap F", "tap F",
                 "aim floor", "frame 3", "aim wall", "frame", "show world", "tap F");
             Assert.Equal(new[] { "[hud TopLeft] Piece 2/4: Wood beam", "[hud TopLeft] Piece 3/4: Wood pole", "[hud TopLeft] Piece 2/4: Wood beam" },
-                output.Where(l => l.StartsWith("[hud")));
+                HostRun.Lines(output, "[hud"));
             Assert.EndsWith("hovered", World(output, "wall").Single());
         }
     }

@@ -16,7 +16,7 @@ namespace Tests
             "[inv] (2,1) Raspberries x5", "[inv] (3,1) Resin x7", "[inv] (4,1) Stone x12", "[inv] (5,1) Sword x1", "[inv] (6,1) Wood x50", "[inv] (7,1) Wood x5"
         };
 
-        private static List<string> Slots(List<string> output, string tag) => output.Where(l => l.StartsWith("[" + tag + "] (")).ToList();
+        private static List<string> Slots(List<string> output, string tag) => HostRun.Lines(output, "[" + tag + "] (");
 
         [Fact]
         public void InventoryShortcutSortsBelowTheHotbarInTheChosenOrder()
