@@ -81,30 +81,26 @@ public class WearNTear : MonoBehaviour
     {
         string weather = Game.instance.m_weather;
         float max = m_health;
-        if (weather == "rain")
-        {
-            if (m_rainTimer == 0f) m_rainTimer = time;
-            else if (time - m_rainTimer > 60f) { m_rainTimer = time; if (GetHealthPercentage() >= 0.5f) ApplyDamage(max * 0.05f); }
-        }
-        else m_rainTimer = 0f;
-        if (weather == "ash")
-        {
-            if (m_ashTimer == 0f) m_ashTimer = time;
-            else if (time - m_ashTimer > 5f) { m_ashTimer = time; ApplyDamage(max * 0.01f); }
-        }
-        else m_ashTimer = 0f;
-        if (weather == "lava")
-        {
-            if (m_lavaTimer == 0f) m_lavaTimer = time;
-            else if (time - m_lavaTimer > 2f) { m_lavaTimer = time; ApplyDamage(max * 0.01f); }
-        }
-        else m_lavaTimer = 0f;
+        if (Due(ref m_rainTimer, weather == "rain", time, 60f) && GetHealthPercentage() >= 0.5f) ApplyDamage(max * 0.05f);
+        if (Due(ref m_ashTimer, weather == "ash", time, 5f)) ApplyDamage(max * 0.01f);
+        if (Due(ref m_lavaTimer, weather == "lava", time, 2f)) ApplyDamage(max * 0.01f);
         if (weather == "snow" && Game.instance.m_snowDamage > 0f)
         {
             if (m_snowTimer > 0f) ApplyDamage(Game.instance.m_snowDamage * (time - m_snowTimer));
             m_snowTimer = time;
         }
         else m_snowTimer = 0f;
+    }
+
+    /// <summary>A weather timer starts when its weather does and is due once the interval has
+    /// passed since it last started; it stops when the weather ends.</summary>
+    private static bool Due(ref float timer, bool weather, float time, float interval)
+    {
+        if (!weather) { timer = 0f; return false; }
+        if (timer == 0f) { timer = time; return false; }
+        if (time - timer <= interval) return false;
+        timer = time;
+        return true;
     }
 
     private void ApplyDamage(float damage)

@@ -28,6 +28,8 @@ namespace Host
 
         private static void Frames(int n) { for (int i = 0; i < n; i++) EngineLoop.RunFrame(); }
 
+        private static void Tap(KeyCode key) { Input.Press(key); Frames(1); Input.Release(key); Frames(1); }
+
         public void Run(string line)
         {
             string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -36,15 +38,12 @@ namespace Host
             {
                 case "key": Input.Press(Key(w[1])); break;
                 case "up": Input.Release(Key(w[1])); break;
-                case "tap": Input.Press(Key(w[1])); Frames(1); Input.Release(Key(w[1])); Frames(1); break;
+                case "tap": Tap(Key(w[1])); break;
                 case "mouse": Input.mousePosition = new Vector2(F(w[1]), F(w[2])); break;
                 case "at": Input.mousePosition = At(w); break;
                 case "down": Input.Press(KeyCode.Mouse0 + int.Parse(w[1])); break;
                 case "release": Input.Release(KeyCode.Mouse0 + int.Parse(w[1])); break;
-                case "click":
-                    Input.Press(KeyCode.Mouse0 + int.Parse(w[1])); Frames(1);
-                    Input.Release(KeyCode.Mouse0 + int.Parse(w[1])); Frames(1);
-                    break;
+                case "click": Tap(KeyCode.Mouse0 + int.Parse(w[1])); break;
                 case "wheel": Input.Scroll(F(w[1])); break;
                 case "frame": Frames(w.Length > 1 ? int.Parse(w[1]) : 1); break;
                 case "wait": Frames((int)Math.Round(F(w[1]) / Time.FrameSeconds)); break;
